@@ -12,8 +12,6 @@ namespace TormeVia
 
 	internal static class HttpFileNamesRetriever
 	{
-		private static readonly string AllowedHost = "info.softwarevendor.example";
-
 		private static readonly Regex HrefRegex = new Regex(
 			"href\\s*=\\s*['\"](?<url>[^'\"]+)['\"]",
 			RegexOptions.IgnoreCase | RegexOptions.Compiled
@@ -79,7 +77,7 @@ namespace TormeVia
 		private static bool IsAllowed(Uri startUri, Uri u)
 		{
 			if (!u.IsAbsoluteUri) return false;
-			if (!string.Equals(u.Host, AllowedHost, StringComparison.OrdinalIgnoreCase)) return false;
+			if (!string.Equals(u.Host, startUri.Host, StringComparison.OrdinalIgnoreCase)) return false;
 			return startUri.IsBaseOf(u);
 		}
 

@@ -19,7 +19,7 @@ namespace TormeVia
         // Product code of the target version; a single command-line argument overrides it.
         private static string ProductCode = "{3BB71F74-7173-4B0D-93F0-F8E29A845987}";
 
-        private const string URL = "https://downloads.example/content/downloads/Software/Financial_Accounting/";
+        private static readonly string URL = Environment.GetEnvironmentVariable("TORMEVIA_URL") ?? "https://downloads.example/content/downloads/Software/Financial_Accounting/";
 
         private const string ObbenixKey = @"SOFTWARE\Obbenix Software\Obbenix";
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -191,6 +191,7 @@ namespace TormeVia
                         Log($"Read {configurationFileName}");
                         string json = System.IO.File.ReadAllText(configurationFileName);
                         result = new System.Web.Script.Serialization.JavaScriptSerializer { RecursionLimit = limit }.Deserialize<ObbenixConfig>(json);
+                        rootUri = new Uri(result.RootUrl ?? URL);
                     }
                     else
                     {
