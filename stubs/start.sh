@@ -5,7 +5,7 @@ set -eu
 root=$(cd "$(dirname "$0")/.." && pwd)
 bin="$root/stubs/bin"
 for project in src stubs/msiexec stubs/setup; do
-	dotnet build -nologo -v q -o "$bin" "$root/$project" >/dev/null
+	dotnet build -nologo -v q -o "$bin" "$root/$project"
 done
 dir=$(mktemp -d /tmp/tormevia-sample.XXXXXX)
 bash "$root/stubs/sample.sh" "$dir" "$bin"
