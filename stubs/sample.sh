@@ -3,6 +3,7 @@
 # - reg/: a Mono registry (MONO_REGISTRY_PATH) where an older Obbenix, 24.1.2.3, is installed and its
 #   cached package (LocalPackage under Installer/) is gone;
 # - windows/System32/msiexec.exe: the Windows Installer stand-in (windir);
+# - tmp/ and work/: %TEMP% (TMPDIR) and the working folder of a run;
 # - site/: the vendor's download site stand-in, served by python3 -m http.server: listings that lead
 #   down to zips that hold the setup.exe stand-in, and a file that no rule accepts.
 set -eu
@@ -30,7 +31,7 @@ values "$lm/microsoft/windows/currentversion/uninstall/${code,,}" DisplayName Ob
 values "$products/installproperties" LocalPackage "$dir/Installer/4f2a1.msi" InstallSource "$dir/source/" \
 	DisplayVersion 24.1.2.3 ObbenixData "$dir/ObbenixData/"
 values "$products/transforms" "$dir/source/1031.MST" 4f2a2.mst
-mkdir -p "$dir/Installer" "$dir/windows/System32"
+mkdir -p "$dir/Installer" "$dir/windows/System32" "$dir/tmp" "$dir/work"
 cp "$bin/msiexec.exe" "$dir/windows/System32/"
 
 site="$dir/site/Financial_Accounting"

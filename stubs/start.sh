@@ -9,7 +9,6 @@ for project in src stubs/msiexec stubs/setup; do
 done
 dir=$(mktemp -d /tmp/tormevia-sample.XXXXXX)
 bash "$root/stubs/sample.sh" "$dir" "$bin"
-mkdir -p "$dir/tmp" "$dir/work"
 
 port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 python3 -m http.server --bind 127.0.0.1 --directory "$dir/site" "$port" >"$dir/site.log" 2>&1 &
