@@ -118,7 +118,7 @@ namespace TormeVia
 					if (attempt == maxRetries)
 					{
 						Console.WriteLine($"[FAIL] {StartUri.MakeRelativeUri(fileUri)} -> {ex.Message}");
-						return;
+						throw;
 					}
 					Console.WriteLine($"[RETRY] {attempt}/{maxRetries} {StartUri.MakeRelativeUri(fileUri)} -> {ex.Message}");
 					await Task.Delay(1000 * attempt); // einfacher Backoff
@@ -132,7 +132,7 @@ namespace TormeVia
 			var parts = Uri.UnescapeDataString(relative)
 							.Replace('/', Path.DirectorySeparatorChar)
 							.Split(Path.DirectorySeparatorChar)
-							.Where(p => !string.IsNullOrWhiteSpace(p))
+							.Where(p => !string.IsNullOrWhiteSpace(p) && p != ".." && !Path.IsPathRooted(p))
 							.ToArray();
 			return Path.Combine(parts);
 		}

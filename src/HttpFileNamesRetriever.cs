@@ -24,7 +24,7 @@ namespace TormeVia
 			System.Uri startUri = new Uri(rootUrl);
 
 			ServicePointManager.SecurityProtocol =
-				SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12;
+				SecurityProtocolType.Tls12;
 
 			_http = new HttpClient();
 			_http.DefaultRequestHeaders.UserAgent.ParseAdd("TormeVia/1.0");
@@ -84,7 +84,7 @@ namespace TormeVia
 		private static bool IsDirectoryLink(string href)
 		{
 			if (href.EndsWith("/")) return true;
-			var last = href.Split('?', '#').Last();
+			var last = href.Split('?', '#').First();
 			return string.IsNullOrEmpty(Path.GetExtension(last));
 		}
 

@@ -36,7 +36,7 @@ namespace TormeVia
 
                 if (args.Length == 1)
                 {
-                    ProductCode = args[0];
+                    ProductCode = TryNormalizeGuid(args[0], out string targetCode) ? targetCode : args[0];
                 }
 
                 // Collect information about the installed version.
@@ -256,14 +256,13 @@ namespace TormeVia
                         // Unzip setup
                         Log($"Unzip setup...");
                         string unzipDirectory = Path.Combine(Path.GetDirectoryName(fileName), Path.GetFileNameWithoutExtension(fileName));
-                        if (!Directory.Exists(unzipDirectory))
-                            Directory.CreateDirectory(unzipDirectory);
+                        if (Directory.Exists(unzipDirectory))
+                            Directory.Delete(unzipDirectory, true);
+                        Directory.CreateDirectory(unzipDirectory);
+
+                        ZipFile.ExtractToDirectory(fileName, unzipDirectory);
 
                         string setupExe = Directory.GetFiles(unzipDirectory, "setup.exe", SearchOption.AllDirectories).FirstOrDefault();
-                        if (setupExe == null)
-                            ZipFile.ExtractToDirectory(fileName, unzipDirectory);
-
-                        setupExe = Directory.GetFiles(unzipDirectory, "setup.exe", SearchOption.AllDirectories).FirstOrDefault();
                         if (setupExe == null)
                             throw new Exception("setup.exe not found in the archive.");
 

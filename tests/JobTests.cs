@@ -12,7 +12,7 @@ namespace TormeVia.Tests
 
         [Theory]
         [InlineData(Target, "")]
-        [InlineData(Machine.Code, Machine.Code)]
+        [InlineData(Machine.Code, "6f1d2a3b-4c5d-4e6f-8a9b-0c1d2e3f4a5b")]
         [InlineData(null, "")]
         public void StopsWhenTheTargetIsInstalled(string installed, string argument)
         {
@@ -27,7 +27,7 @@ namespace TormeVia.Tests
                 var (exitCode, output) = machine.RunTormeVia(argument);
 
                 Assert.Equal(0, exitCode);
-                Assert.Contains($"ProductCode {(argument == "" ? Target : argument)} allready installed. Exit", output);
+                Assert.Contains($"ProductCode {(argument == "" ? Target : installed)} allready installed. Exit", output);
                 Assert.DoesNotContain("msiexec stand-in", output);
                 Assert.Equal(before, machine.Registry());
             }
@@ -63,13 +63,16 @@ namespace TormeVia.Tests
             using (var machine = new Machine())
             {
                 machine.Serve();
+                // An earlier run was cut off while unpacking and left a truncated setup.exe.
+                string unpacked = Path.Combine(machine.Temp, "TormeVia", "24.1", "Obbenix Build 24.1.2.3 x64 Release Full");
+                Directory.CreateDirectory(unpacked);
+                File.WriteAllText(Path.Combine(unpacked, "setup.exe"), "");
 
                 var (exitCode, output) = machine.RunTormeVia();
 
                 Assert.Equal(0, exitCode);
                 Assert.Contains("extracted by the setup.exe stand-in", File.ReadAllText(machine.LocalPackage));
                 Assert.True(File.Exists(Path.Combine(machine.Dir, "Installer", "4f2a2.mst")));
-                string unpacked = Path.Combine(machine.Temp, "TormeVia", "24.1", "Obbenix Build 24.1.2.3 x64 Release Full");
                 int repair = output.IndexOf("msiexec stand-in: /qn /fvomus Obbenix.msi REINSTALLMODE=vomus REINSTALL=ALL in " + unpacked);
                 Assert.InRange(repair, 0, output.IndexOf(Uninstall));
                 string list = File.ReadAllText(Path.Combine(machine.Temp, "TormeVia.json"));
@@ -149,6 +152,22 @@ namespace TormeVia.Tests
                 Assert.Contains("Repair is not possible", output);
                 Assert.False(File.Exists(machine.LocalPackage));
                 Assert.Contains("msiexec stand-in: /x " + Machine.Code, output);
+            }
+        }
+
+        [Fact]
+        public void AFailedDownloadStopsTheRun()
+        {
+            using (var machine = new Machine())
+            {
+                JobTests.WriteList(machine, machine.Serve(), "24.1.2.3");
+                File.Delete(Path.Combine(machine.Site, Machine.Zip));
+
+                var (exitCode, output) = machine.RunTormeVia();
+
+                Assert.Equal(255, exitCode);
+                Assert.Contains("Exception: 404", output);
+                Assert.DoesNotContain("Unzip setup", output);
             }
         }
 
