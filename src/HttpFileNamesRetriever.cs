@@ -21,23 +21,22 @@ namespace TormeVia
 
 		public static async Task<List<string>> GetFileNames(string rootUrl)
 		{
-			System.Uri startUri = new Uri(rootUrl);
+			Uri startUri = new Uri(rootUrl);
 
-			ServicePointManager.SecurityProtocol =
-				SecurityProtocolType.Tls12;
+			ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
 			_http = new HttpClient();
 			_http.DefaultRequestHeaders.UserAgent.ParseAdd("TormeVia/1.0");
 
 			var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			var toVisit = new Stack<System.Uri>();
+			var toVisit = new Stack<Uri>();
 			var fileLinks = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 			toVisit.Push(startUri);
 
 			while (toVisit.Count > 0)
 			{
-				System.Uri current = toVisit.Pop();
+				Uri current = toVisit.Pop();
 				string norm = Normalize(current);
 				if (visited.Contains(norm)) continue;
 				visited.Add(norm);

@@ -15,7 +15,7 @@ namespace TormeVia
 {
     class Program
     {
-        private static string LogFile = System.IO.Path.Combine(Path.GetTempPath(), "TormeVia.log");
+        private static string LogFile = Path.Combine(Path.GetTempPath(), "TormeVia.log");
         // Product code of the target version; a single command-line argument overrides it.
         private static string ProductCode = "{3BB71F74-7173-4B0D-93F0-F8E29A845987}";
 
@@ -189,7 +189,7 @@ namespace TormeVia
                     if (File.Exists(configurationFileName))
                     {
                         Log($"Read {configurationFileName}");
-                        string json = System.IO.File.ReadAllText(configurationFileName);
+                        string json = File.ReadAllText(configurationFileName);
                         result = new System.Web.Script.Serialization.JavaScriptSerializer { RecursionLimit = limit }.Deserialize<ObbenixConfig>(json);
                         rootUri = new Uri(result.RootUrl ?? URL);
                     }
@@ -231,7 +231,7 @@ namespace TormeVia
                         };
 
                         string json = new System.Web.Script.Serialization.JavaScriptSerializer { RecursionLimit = limit }.Serialize(result);
-                        System.IO.File.WriteAllText(Path.Combine(Path.GetTempPath(), configurationFileName), json);
+                        File.WriteAllText(Path.Combine(Path.GetTempPath(), configurationFileName), json);
                     }
 
                     ObbenixItem item = result.Items.FirstOrDefault(i => i.version == info.ProductVersion);
@@ -404,14 +404,14 @@ namespace TormeVia
         {
             try
             {
-                string text = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | {message} {System.Environment.NewLine}";
-                System.IO.File.AppendAllText(LogFile, text);
+                string text = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | {message} {Environment.NewLine}";
+                File.AppendAllText(LogFile, text);
 
-                System.Console.WriteLine($"Info: {message}");
+                Console.WriteLine($"Info: {message}");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                System.Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.Message);
             }
         }
 
