@@ -83,8 +83,8 @@ namespace TormeVia
 		private static bool IsDirectoryLink(string href)
 		{
 			if (href.EndsWith("/")) return true;
-			var last = href.Split('?', '#').First();
-			return string.IsNullOrEmpty(Path.GetExtension(last));
+			var path = href.Split('?', '#').First();
+			return string.IsNullOrEmpty(Path.GetExtension(path));
 		}
 
 		private static Uri NormalizeAsDirectory(Uri u)

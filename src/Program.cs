@@ -17,7 +17,7 @@ namespace TormeVia
     {
         private static string LogFile = Path.Combine(Path.GetTempPath(), "TormeVia.log");
         // Product code of the target version; a single command-line argument overrides it.
-        private static string ProductCode = "{3BB71F74-7173-4B0D-93F0-F8E29A845987}";
+        private static string TargetProductCode = "{3BB71F74-7173-4B0D-93F0-F8E29A845987}";
 
         private static readonly string URL = Environment.GetEnvironmentVariable("TORMEVIA_URL") ?? "https://downloads.example/content/downloads/Software/Financial_Accounting/";
 
@@ -36,7 +36,7 @@ namespace TormeVia
 
                 if (args.Length == 1)
                 {
-                    ProductCode = TryNormalizeGuid(args[0], out string targetCode) ? targetCode : args[0];
+                    TargetProductCode = TryNormalizeGuid(args[0], out string targetCode) ? targetCode : args[0];
                 }
 
                 // Collect information about the installed version.
@@ -82,15 +82,15 @@ namespace TormeVia
                     }
                 }
 
-                string productCode = ProductCode;
+                string productCode = TargetProductCode;
                 if (!string.IsNullOrWhiteSpace(info.ProductCode))
                 {
                     if (!TryNormalizeGuid(info.ProductCode, out productCode))
                         throw new Exception("ProductCode is not a valid GUID.");
                 }
-                if (ProductCode == productCode)
+                if (TargetProductCode == productCode)
                 {
-                    Log($"Obbenix with ProductCode {ProductCode} allready installed. Exit");
+                    Log($"Obbenix with ProductCode {TargetProductCode} allready installed. Exit");
                     return 0;
                 }
 
@@ -143,20 +143,20 @@ namespace TormeVia
                                 }
                             }
 
-                            installPropertiesKey = String.Format(TransformsKey, TransformGuid(info.ProductCode));
+                            string transformsKey = String.Format(TransformsKey, TransformGuid(info.ProductCode));
 
-                            Log($"TransformsKey: {installPropertiesKey} View: {view}");
-                            using (RegistryKey uninstallObbenixPropertiesKey = root.OpenSubKey(installPropertiesKey, false))
+                            Log($"TransformsKey: {transformsKey} View: {view}");
+                            using (RegistryKey uninstallObbenixTransformsKey = root.OpenSubKey(transformsKey, false))
                             {
-                                if (uninstallObbenixPropertiesKey != null)
+                                if (uninstallObbenixTransformsKey != null)
                                 {
-                                    HashSet<string> existingTransforms = new HashSet<string>(uninstallObbenixPropertiesKey.GetValueNames(), StringComparer.OrdinalIgnoreCase);
+                                    HashSet<string> existingTransforms = new HashSet<string>(uninstallObbenixTransformsKey.GetValueNames(), StringComparer.OrdinalIgnoreCase);
                                     Log($"TransformName: Read {existingTransforms.Count} keys");
 
                                     string propName = info.InstallSource + info.ProductLanguage + ".MST";
                                     if (existingTransforms.TryGetValue(propName, out string actualName))
                                     {
-                                        info.TransformName = uninstallObbenixPropertiesKey.GetValue(propName) as string;
+                                        info.TransformName = uninstallObbenixTransformsKey.GetValue(propName) as string;
                                         Log($"TransformName: {info.TransformName}");
                                     }
                                 }
