@@ -95,7 +95,7 @@ namespace TormeVia
                 }
 
                 info.ProductCode = productCode;
-                string uninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + productCode;
+                string uninstallKeyPath = UninstallKey + @"\" + productCode;
                 Log($"UninstallKey: {uninstallKeyPath}");
 
                 using (RegistryKey lm32 = OpenLm32())
@@ -293,7 +293,7 @@ namespace TormeVia
                             Log($"Copy {fromMSI} as {info.LocalPackage} ... ");
                             try
                             {
-                                File.Copy(Path.Combine(unzipDirectory, "Obbenix.msi"), info.LocalPackage, overwrite: false);
+                                File.Copy(fromMSI, info.LocalPackage, overwrite: false);
                             }
                             catch (Exception ex)
                             {
@@ -567,7 +567,7 @@ namespace TormeVia
         {
             if (string.IsNullOrEmpty(s)) return null;
             var m = RxVersion.Match(s);
-            return m.Success ? m.Groups[1].Value : null;
+            return m.Success ? m.Groups["Version"].Value : null;
         }
         private static string ExtractArch(string s)
         {
