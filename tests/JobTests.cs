@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TormeVia.Tests
 {
-    // One test a job of TormeVia (../shared/JOBS.md), each a run of TormeVia.exe on a sample machine.
+    // One test for each task of TormeVia, each a run of TormeVia.exe on a sample machine.
     public class JobTests
     {
         const string Target = "{3BB71F74-7173-4B0D-93F0-F8E29A845987}";
